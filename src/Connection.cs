@@ -183,6 +183,10 @@ namespace SpectreEasy
             save = sink;
         }
 
+        public PawnTraceWriter(string directory) : this((playerId, json) => PawnTraceDiagnostics.Save(directory, playerId, json))
+        {
+        }
+
         public bool Offer(string playerId, string json)
         {
             lock (gate)
