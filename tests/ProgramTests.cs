@@ -7,7 +7,7 @@ namespace SpectreEasy.Tests {
   public class ProgramTests {
     [Fact]
     public void HealthAnswersOverTlsOnlyToTheRightPin() {
-      var endpoint = Local.Gateway(Local.Temp(), Local.FreePort(), Local.FreePort());
+      var endpoint = Local.Gateway(Local.Temp());
       // The wrong pin goes first: a pooled connection is not handshaken again.
       Assert.Throws<WebException>(() => Transport.Health(endpoint, new string('0', 64)));
       var reply = Transport.Health(endpoint, Local.Pin);
