@@ -409,9 +409,9 @@ namespace SpectreEasy
       else if (combatPhase == 6) return Fail(503, "match_result_pending");
      }
      // Completion is requested only after the result phase has been visible for five more seconds,
-     // which gives clients time to show the final scoreboard. For example, if phaseEndsAtMs is
+     // which gives clients time to show the final scoreboard. For example, if the deadline is
      // 100000, completion is first tried at 105000.
-     if (Convert.ToInt32(visibleCombat["phase"]) == 6 && Transport.Now() >= Convert.ToInt64(visibleCombat["phaseEndsAtMs"]) + 5000)
+     if (Convert.ToInt32(visibleCombat["phase"]) == 6 && Transport.Now() >= Convert.ToInt64(visibleCombat["deadline"]) + 5000)
      {
       var completed = Party(claim, "SpectreMatch.CompleteV1Request", new { localPartyId = claim.PartyId, matchId = claim.Match["matchId"] });
       if (completed.Status == 200) {

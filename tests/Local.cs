@@ -69,10 +69,13 @@ namespace SpectreEasy.Tests {
     /// Starts a gateway in front of the stand-ins whose session-state file is root/state/session.bin,
     /// so its state/ and logs/ are root's; returns its endpoint.
     /// </summary>
-    public static string Gateway(string root) {
-      var gateway = new Gateway(Pfx, BackendPort, RelayPort, Path.Combine(root, "state", "session.bin"));
+    public static string Gateway(string root) { return Gateway(root, out _); }
+
+    public static string Gateway(string root, out Gateway gateway) {
+      gateway = new Gateway(Pfx, BackendPort, RelayPort, Path.Combine(root, "state", "session.bin"));
+      var started = gateway;
       int port = FreePort();
-      new Thread(() => gateway.Serve(port, true)) { IsBackground = true }.Start();
+      new Thread(() => started.Serve(port, true)) { IsBackground = true }.Start();
       for (int i = 0; i < 100; i++) {
         try { using (new TcpClient("127.0.0.1", port)) return "https://127.0.0.1:" + port; }
         catch (SocketException) { Thread.Sleep(50); }
@@ -106,6 +109,9 @@ namespace SpectreEasy.Tests {
         Thread.Sleep(50);
       }
     }
+
+    /// <summary>The gateway's own CombatService, to drive its matches with times a test chooses.</summary>
+    public static CombatService Combat(Gateway gateway) { return (CombatService)typeof(Gateway).GetField("combat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(gateway); }
 
     public static IList List(object value) { return (IList)value; }
     public static Dictionary<string, object> Map(object value) { return (Dictionary<string, object>)value; }
