@@ -153,7 +153,7 @@ namespace SpectreEasy
    long expires = Transport.Now() + 600000;
    string matchId = (string)claim.Match["matchId"];
    var ticket = VdsTickets.Make(vdsSecret, expires, seat, team, (string)claim.Account["playerId"], claim.Name, matchId);
-   return new Reply(200, Transport.Json(new { port = vdsPort, ticket = Convert.ToBase64String(ticket), sessionKey = Convert.ToBase64String(VdsTickets.SessionKey(vdsSecret, ticket)), expiresAtMs = expires, seat, matchId }));
+   return new Reply(200, Transport.Json(new { port = vdsPort, ticket = Convert.ToBase64String(ticket), key = Convert.ToBase64String(VdsTickets.SessionKey(vdsSecret, ticket)), expiresMs = expires, slot = seat, matchId }));
   }
 
   private Reply Fail(int status, string error) {

@@ -932,7 +932,7 @@ public static partial class Transport {
             using var peer = new PeerTlsConnection(endpoint, pin);
             while (!stopped) {
                 try {
-                    var frame = Transport.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(directory, "inbound.json")));
+                    var frame = Transport.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(directory, "inbound.json")).Split('\u001E')[0]);
                     var avatars = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>(Avatars(frame));
                     foreach (var entry in avatars) {
                         if (stopped) break;
@@ -945,7 +945,7 @@ public static partial class Transport {
                             if (own == null) continue;
                             var hash = Transport.Hash(own);
                             // The local portrait is uploaded only when the server's hash differs.
-                            if (!avatar.ContainsKey("imageHash") || !object.Equals(avatar["imageHash"], hash)) peer.Post("/peer/portrait", new { avatarIndex = index, png = System.Convert.ToBase64String(own) }, token);
+                            if (!avatar.ContainsKey("imageHash") || !object.Equals(avatar["imageHash"], hash)) peer.Post("/peer/portrait", new { index, upload = System.Convert.ToBase64String(own) }, token);
                             continue;
                         }
                         if (!avatar.ContainsKey("imageHash")) continue;
@@ -953,9 +953,9 @@ public static partial class Transport {
                         if (!System.Text.RegularExpressions.Regex.IsMatch(requestedHash, "^[a-f0-9]{64}$")) continue;
                         var path = System.IO.Path.Combine(root, requestedHash + ".png");
                         if (System.IO.File.Exists(path)) continue;
-                        var reply = peer.Post("/peer/portrait", new { avatarIndex = index, peerId = entry["playerId"], requestedHash }, token);
+                        var reply = peer.Post("/peer/portrait", new { index, playerId = entry["playerId"], hash = requestedHash }, token);
                         if (reply.Status != 200) continue;
-                        var bytes = System.Convert.FromBase64String((string)Transport.Parse(reply.Body)["png"]);
+                        var bytes = System.Convert.FromBase64String((string)Transport.Parse(reply.Body)["image"]);
                         // The bytes must be a valid portrait and hash to the requested value
                         // before they are saved under that name.
                         if (!Gateway.ValidPortrait(bytes) || Transport.Hash(bytes) != requestedHash) continue;
@@ -1331,7 +1331,7 @@ public static partial class Transport {
                             throw new System.IO.InvalidDataException();
                         }
                         var frame = Parse(reply.Body);
-                        if ((string)frame["scope"] != "visual-bridge-v1") throw new System.IO.InvalidDataException();
+                        if ((string)frame["clientType"] != "visual-bridge-v1") throw new System.IO.InvalidDataException();
                         frame["connected"] = true;
                         frame["writtenAtMs"] = Transport.Now();
                         frame["roundTripMs"] = roundTrip;

@@ -26,7 +26,9 @@ namespace SpectreEasy.Stubs {
           var name = send.ContainsKey("channel") ? send["channel"] as string : null;
           var text = send.ContainsKey("text") ? send["text"] as string : null;
           if (name == null || !channels.ContainsKey(name) || string.IsNullOrEmpty(text)) return Stubs.Answer(400, new { error = "invalid_message" });
-          messages.Add(new Dictionary<string, object> { { "cursor", ++sequence }, { "channelId", channels[name] }, { "id", send.ContainsKey("id") ? send["id"] : null }, { "playerId", identity["playerId"] }, { "displayName", identity["displayName"] }, { "text", text }, { "atMs", Transport.Now() } });
+          // A send the client repeats with the same id is kept once.
+          if (!send.ContainsKey("id") || !messages.Exists(message => Equals(message["id"], send["id"]) && Equals(message["playerId"], identity["playerId"])))
+            messages.Add(new Dictionary<string, object> { { "cursor", ++sequence }, { "channelId", channels[name] }, { "id", send.ContainsKey("id") ? send["id"] : null }, { "playerId", identity["playerId"] }, { "displayName", identity["displayName"] }, { "text", text }, { "atMs", Transport.Now() } });
         }
         // A cursor from another epoch (an earlier run of this server) reads from the start.
         long cursor = request.ContainsKey("cursor") && Equals(request.ContainsKey("epoch") ? request["epoch"] : null, epoch) ? Convert.ToInt64(request["cursor"]) : 0;

@@ -30,7 +30,8 @@ namespace SpectreEasy.Stubs {
       new Thread(() => {
         while (true) {
           var client = listener.AcceptTcpClient();
-          ThreadPool.QueueUserWorkItem(_ => {
+          // A keep-alive connection holds its thread while idle, so each gets its own.
+          new Thread(() => {
             try {
               using (client) HttpWire.Serve(client.GetStream(), (method, path, body, token) => {
                 try { return handler(method, path, body, token); }
@@ -40,7 +41,7 @@ namespace SpectreEasy.Stubs {
               }, 1000);
             } catch (IOException) {
             } catch (ObjectDisposedException) {}
-          });
+          }) { IsBackground = true }.Start();
         }
       }) { IsBackground = true }.Start();
     }

@@ -153,14 +153,14 @@ namespace SpectreEasy.Tests {
       var ticket = Convert.FromBase64String((string)answer["ticket"]);
       var secret = VdsTickets.LoadSecret(VdsSecretFile);
       Assert.Equal(VdsPort, answer["port"]);
-      Assert.Equal(1, answer["seat"]);
+      Assert.Equal(1, answer["slot"]);
       Assert.Equal(new byte[] { 1, 1 }, new[] { ticket[9], ticket[10] });
-      Assert.Equal(Convert.ToInt64(answer["expiresAtMs"]), BitConverter.ToInt64(ticket, 1));
+      Assert.Equal(Convert.ToInt64(answer["expiresMs"]), BitConverter.ToInt64(ticket, 1));
       var texts = new MemoryStream();
       foreach (var text in new[] { b.Id, b.Name, matchId }) { texts.WriteByte((byte)text.Length); texts.Write(Encoding.UTF8.GetBytes(text), 0, text.Length); }
       Assert.Equal(texts.ToArray(), ticket.Skip(11).Take(ticket.Length - 43).ToArray());
       Assert.Equal(new HMACSHA256(secret).ComputeHash(ticket, 0, ticket.Length - 32), ticket.Skip(ticket.Length - 32).ToArray());
-      Assert.Equal(Convert.ToBase64String(VdsTickets.SessionKey(secret, ticket)), answer["sessionKey"]);
+      Assert.Equal(Convert.ToBase64String(VdsTickets.SessionKey(secret, ticket)), answer["key"]);
       Environment.SetEnvironmentVariable("SPECTRE_VDS_SECRET_FILE", null);
       try {
         var none = Player.Create(Gateway(Temp())).Post("/udp/ticket", new { });

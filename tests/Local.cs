@@ -23,6 +23,8 @@ namespace SpectreEasy.Tests {
     public static readonly int BackendPort = FreePort(), RelayPort = FreePort(), ChatPort = FreePort(), VdsPort = 47011;
 
     static Local() {
+      // Every gateway, stand-in and bridge of the run shares this process's thread pool.
+      ThreadPool.SetMinThreads(128, 128);
       var directory = Temp();
       Run(directory, "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 30 -subj /CN=localhost");
       Run(directory, "pkcs12 -export -in cert.pem -inkey key.pem -out gateway.pfx -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
@@ -100,13 +102,14 @@ namespace SpectreEasy.Tests {
       }
     }
 
-    public static T Wait<T>(Func<T> read, int milliseconds = 5000) where T : class {
+    /// <summary>Polls until read gives a value; a read that throws counts as none yet.</summary>
+    public static T Wait<T>(Func<T> read, int milliseconds = 10000) where T : class {
       var clock = Stopwatch.StartNew();
       while (true) {
         T value = null;
-        try { value = read(); } catch (IOException) {} catch (KeyNotFoundException) {}
+        try { value = read(); } catch (Exception) {}
         if (value != null || clock.ElapsedMilliseconds > milliseconds) return value;
-        Thread.Sleep(50);
+        Thread.Sleep(20);
       }
     }
 
