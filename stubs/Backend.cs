@@ -56,7 +56,7 @@ namespace SpectreEasy.Stubs {
         }
         if (account == null) return Answer(401, new { error = "invalid_session" });
         if (path == "/local/logout") { sessions.Remove(token); return Answer(200, new { }); }
-        if (path == "/local/party/rpc") return PartyRpc(account, (string)request["type"], request.ContainsKey("payload") && request["payload"] is Dictionary<string, object> ? (Dictionary<string, object>)request["payload"] : new Dictionary<string, object>());
+        if (path == "/local/party/rpc") return PartyRpc(account, (string)request["type"], Stubs.Field(request, "payload") as Dictionary<string, object> ?? new Dictionary<string, object>());
         var profile = ProfileOf(account.PlayerId);
         if (path == "/local/match/checkpoint") {
           var result = (Dictionary<string, object>)request["result"];
@@ -144,7 +144,7 @@ namespace SpectreEasy.Stubs {
       }
       if (type == "PartyRpc.JoinWithInviteCodeV1Request" || type == "PartyRpc.JoinWithPartyIdV1Request") {
         foreach (var candidate in parties.Values)
-          if (type == "PartyRpc.JoinWithPartyIdV1Request" ? Equals(payload.ContainsKey("partyId") ? payload["partyId"] : null, candidate.Id) : Equals(payload.ContainsKey("inviteCode") ? payload["inviteCode"] : null, candidate.InviteCode))
+          if (type == "PartyRpc.JoinWithPartyIdV1Request" ? Equals(Stubs.Field(payload, "partyId"), candidate.Id) : Equals(Stubs.Field(payload, "inviteCode"), candidate.InviteCode))
             return Answer(200, State(candidate == party ? party : Join(candidate, account)));
         return Answer(404, new { error = "party_not_found" });
       }
@@ -161,27 +161,27 @@ namespace SpectreEasy.Stubs {
           foreach (var entry in payload) if (entry.Key != "partyId" && entry.Key != "playerId") self[entry.Key] = entry.Value;
           return Answer(200, State(party));
         case "PartyRpc.SetReadyStateV1Request":
-          self["ready"] = Equals(payload.ContainsKey("ready") ? payload["ready"] : null, true);
+          self["ready"] = Equals(Stubs.Field(payload, "ready"), true);
           return Answer(200, State(party));
         case "PartyRpc.EnterMatchmakingV1Request": {
           var players = new List<object>();
           for (int index = 0; index < party.Players.Count; index++) players.Add(new Dictionary<string, object> { { "playerId", party.Players[index]["playerId"] }, { "team", index % 2 }, { "sponsor", null } });
           party.Match = new Dictionary<string, object> {
-            { "matchId", NewId("match-") }, { "phase", "TRAVEL_READY" }, { "map", Equals(payload.ContainsKey("map") ? payload["map"] : null, "Metro_P") ? "Metro_P" : "Greenbelt_P" },
-            { "earnsProgress", !Equals(payload.ContainsKey("earnsProgress") ? payload["earnsProgress"] : null, false) }, { "players", players }
+            { "matchId", NewId("match-") }, { "phase", "TRAVEL_READY" }, { "map", Equals(Stubs.Field(payload, "map"), "Metro_P") ? "Metro_P" : "Greenbelt_P" },
+            { "earnsProgress", !Equals(Stubs.Field(payload, "earnsProgress"), false) }, { "players", players }
           };
           return Answer(200, State(party));
         }
       }
       if (type != "SpectreMatch.ReportSelectionV1Request" && type != "SpectreMatch.CompleteV1Request") return Answer(400, new { error = "unsupported_type" });
-      if (party.Match == null || !Equals(payload.ContainsKey("matchId") ? payload["matchId"] : null, party.Match["matchId"])) return Answer(404, new { error = "match_not_found" });
+      if (party.Match == null || !Equals(Stubs.Field(payload, "matchId"), party.Match["matchId"])) return Answer(404, new { error = "match_not_found" });
       if (type == "SpectreMatch.CompleteV1Request") {
         party.Match = null;
         foreach (var player in party.Players) ProfileOf((string)player["playerId"]).Completed++;
         return Answer(200, new { });
       }
       foreach (Dictionary<string, object> player in (List<object>)party.Match["players"])
-        if (Equals(player["playerId"], account.PlayerId)) player["sponsor"] = payload.ContainsKey("sponsor") ? payload["sponsor"] as string : null;
+        if (Equals(player["playerId"], account.PlayerId)) player["sponsor"] = Stubs.Field(payload, "sponsor") as string;
       return Answer(200, new { sharedMatch = party.Match });
     }
   }

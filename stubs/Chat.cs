@@ -23,15 +23,15 @@ namespace SpectreEasy.Stubs {
       lock (gate) {
         if (request.ContainsKey("send")) {
           var send = (Dictionary<string, object>)request["send"];
-          var name = send.ContainsKey("channel") ? send["channel"] as string : null;
-          var text = send.ContainsKey("text") ? send["text"] as string : null;
+          var name = Stubs.Field(send, "channel") as string;
+          var text = Stubs.Field(send, "text") as string;
           if (name == null || !channels.ContainsKey(name) || string.IsNullOrEmpty(text)) return Stubs.Answer(400, new { error = "invalid_message" });
           // A send the client repeats with the same id is kept once.
           if (!send.ContainsKey("id") || !messages.Exists(message => Equals(message["id"], send["id"]) && Equals(message["playerId"], identity["playerId"])))
-            messages.Add(new Dictionary<string, object> { { "cursor", ++sequence }, { "channelId", channels[name] }, { "id", send.ContainsKey("id") ? send["id"] : null }, { "playerId", identity["playerId"] }, { "displayName", identity["displayName"] }, { "text", text }, { "atMs", Transport.Now() } });
+            messages.Add(new Dictionary<string, object> { { "cursor", ++sequence }, { "channelId", channels[name] }, { "id", Stubs.Field(send, "id") }, { "playerId", identity["playerId"] }, { "displayName", identity["displayName"] }, { "text", text }, { "atMs", Transport.Now() } });
         }
         // A cursor from another epoch (an earlier run of this server) reads from the start.
-        long cursor = request.ContainsKey("cursor") && Equals(request.ContainsKey("epoch") ? request["epoch"] : null, epoch) ? Convert.ToInt64(request["cursor"]) : 0;
+        long cursor = request.ContainsKey("cursor") && Equals(Stubs.Field(request, "epoch"), epoch) ? Convert.ToInt64(request["cursor"]) : 0;
         var visible = new List<object>();
         foreach (var message in messages) {
           if ((long)message["cursor"] <= cursor) continue;

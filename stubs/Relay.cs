@@ -36,7 +36,7 @@ namespace SpectreEasy.Stubs {
         }
         if (path != "/peer/state") return Stubs.Answer(404, new { error = "not_found" });
         if (!rooms.ContainsKey(member.Room) || !Equals(request["room"], member.Room)) return Stubs.Answer(404, new { error = "unknown_room" });
-        member.State = request.ContainsKey("state") ? request["state"] as Dictionary<string, object> : null;
+        member.State = Stubs.Field(request, "state") as Dictionary<string, object>;
         var peers = new List<object>();
         foreach (var other in members.Values) {
           var bodies = other == member || other.Room != member.Room || other.State == null || !other.State.ContainsKey("bodies") ? null : other.State["bodies"] as IList;

@@ -46,6 +46,12 @@ namespace SpectreEasy.Stubs {
       }) { IsBackground = true }.Start();
     }
 
+    /// <summary>The named field of a request object, or null when it has none.</summary>
+    public static object Field(Dictionary<string, object> map, string name) {
+      object value;
+      return map.TryGetValue(name, out value) ? value : null;
+    }
+
     public static Reply Answer(int status, object value) {
       return new Reply(status, Transport.Json(value));
     }

@@ -66,7 +66,7 @@ namespace SpectreEasy.Tests {
         var hash = Transport.Hash(repaired);
         Assert.NotNull(Wait(() => File.Exists(Path.Combine(b.Folder, "portraits", hash + ".png")) ? "" : null, 15000));
         b.Inbound(frame => List(Map(frame["sharedMatch"])["players"]).Cast<Dictionary<string, object>>().Any(player => player.ContainsKey("presentation")
-          && Equals(Map(List(Map(player["presentation"])["avatars"])[0]).ContainsKey("localPortraitHash") ? Map(List(Map(player["presentation"])["avatars"])[0])["localPortraitHash"] : null, hash)));
+          && Map(List(Map(player["presentation"])["avatars"])[0]).TryGetValue("localPortraitHash", out var local) && Equals(local, hash)));
       }
     }
 
@@ -104,7 +104,7 @@ namespace SpectreEasy.Tests {
         udp(Transport.Now() - 1000);
         Assert.Null(Wait(() => Patch(a, b.Name).ContainsKey("p") ? "" : null, 500));
         udp(Transport.Now());
-        Assert.Equal(new object[] { 7, 8, 9 }, Wait(() => Patch(a, b.Name).ContainsKey("p") ? List(Patch(a, b.Name)["p"]) : null, 2000).Cast<object>());
+        Assert.Equal(new object[] { 7, 8, 9 }, Wait(() => Patch(a, b.Name).TryGetValue("p", out var position) ? List(position) : null, 2000).Cast<object>());
       }
     }
 
