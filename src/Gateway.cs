@@ -428,6 +428,7 @@ namespace SpectreEasy
         }
        }
        combat.RetireCompleted(finished, Transport.Now());
+       groups.Remove(claim.PartyId + "/" + finished); savedAt = 0;
       }
      }
     }

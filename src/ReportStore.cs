@@ -53,9 +53,9 @@ public sealed class ReportStore {
   }
   private static bool Reserved(string name) {
     // Device names such as "con.txt" and names with a trailing dot are rejected because Windows
-    // cannot create them as ordinary files.
+    // cannot create them as ordinary files, and "manifest.json" because Finish writes its own there.
     return Regex.IsMatch(name, @"\A(CON|PRN|AUX|NUL|COM[0-9]|LPT[0-9])(\.|\z)", RegexOptions.IgnoreCase)
-      || name.EndsWith(".", StringComparison.Ordinal);
+      || name.EndsWith(".", StringComparison.Ordinal) || name.Equals("manifest.json", StringComparison.OrdinalIgnoreCase);
   }
   // Best-effort log of every refused request. Logging failures are swallowed, so it can never
   // alter a response.
@@ -223,6 +223,8 @@ public sealed class ReportStore {
       };
       var json = Transport.Json(manifest);
       lock (gate) {
+        // A concurrent finish of the same report has already stored it.
+        if (!uploads.ContainsKey(upload.Id)) return Fail(404, "report_not_found");
         File.WriteAllText(Path.Combine(upload.Folder, "manifest.json"), json, new UTF8Encoding(false));
         // index.jsonl is the source the summary is rebuilt from, so the append must come before
         // WriteSummary.

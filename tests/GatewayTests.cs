@@ -204,6 +204,7 @@ namespace SpectreEasy.Tests {
       Assert.Equal(404, a.Post("/report/chunk", new { report = id, file = 0, offset = 0, data = "AA==" }).Status);
       var refused = Transport.Parse(File.ReadAllLines(Path.Combine(reports, "refused.jsonl")).Single());
       Assert.Equal(new object[] { "/report/chunk", "report_not_found", a.Id }, new[] { refused["path"], refused["error"], refused["playerId"] });
+      Assert.Equal(400, a.Post("/report/begin", new { files = new[] { new { name = "Manifest.json", sha256 = Transport.Hash(dump), size = dump.Length } } }).Status);
     }
 
     [Fact]
