@@ -378,7 +378,7 @@ public static partial class Transport {
                 if (closed) throw new System.ObjectDisposedException("bridge");
                 all.Add(connection);
             }
-            connection.Open();
+            try { connection.Open(); } catch { Retire(connection); throw; }
             lock (all) if (closed) {
                 connection.Dispose();
                 throw new System.ObjectDisposedException("bridge");
@@ -1366,7 +1366,7 @@ public static partial class Transport {
                         }
                         // Logs "connected" only on the first frame or the first success after
                         // failures, so the event log does not fill with one entry per tick.
-                        if (sequence == 1 || failures > 0) BridgeEvent(directory, "connected", 200, "");
+                        if (completed == 1 || failures > 0) BridgeEvent(directory, "connected", 200, "");
                         failures = 0;
                     }
                 } catch (System.Exception exception) {
