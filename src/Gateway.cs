@@ -428,7 +428,7 @@ namespace SpectreEasy
         }
        }
        combat.RetireCompleted(finished, Transport.Now());
-       groups.Remove(claim.PartyId + "/" + finished); savedAt = 0;
+       groups.Remove(groupKey); savedAt = 0;
       }
      }
     }
