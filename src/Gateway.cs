@@ -130,7 +130,7 @@ namespace SpectreEasy
    // previous state file intact.
    var temp = stateFile + ".tmp";
    File.WriteAllBytes(temp, encrypted);
-   if (File.Exists(stateFile)) File.Replace(temp, stateFile, (string)null);
+   if (File.Exists(stateFile)) File.Replace(temp, stateFile, null);
    else File.Move(temp, stateFile);
    savedAt = Transport.Now();
   }
@@ -150,7 +150,7 @@ namespace SpectreEasy
    // player not in the list, or in a later position, gets no ticket.
    if (seat < 0 || seat > 5) return Fail(409, "not_in_match");
    // Tickets are valid for 10 minutes (600000 ms) from issue.
-   long expires = Transport.Now() + 600000;
+   long expires = Transport.Now() + VdsTickets.LifetimeMillis;
    string matchId = (string)claim.Match["matchId"];
    var ticket = VdsTickets.Make(vdsSecret, expires, seat, team, (string)claim.Account["playerId"], claim.Name, matchId);
    return new Reply(200, Transport.Json(new { port = vdsPort, ticket = Convert.ToBase64String(ticket), key = Convert.ToBase64String(VdsTickets.SessionKey(vdsSecret, ticket)), expiresMs = expires, slot = seat, matchId }));
@@ -411,7 +411,7 @@ namespace SpectreEasy
      // Completion is requested only after the result phase has been visible for five more seconds,
      // which gives clients time to show the final scoreboard. For example, if the deadline is
      // 100000, completion is first tried at 105000.
-     if (Convert.ToInt32(visibleCombat["phase"]) == 6 && Transport.Now() >= Convert.ToInt64(visibleCombat["deadline"]) + 5000)
+     if (combatPhase == 6 && Transport.Now() >= Convert.ToInt64(visibleCombat["deadline"]) + 5000)
      {
       var completed = Party(claim, "SpectreMatch.CompleteV1Request", new { localPartyId = claim.PartyId, matchId = claim.Match["matchId"] });
       if (completed.Status == 200) {
@@ -666,7 +666,7 @@ namespace SpectreEasy
      var authentication = Transport.Request(backend, null, "/v1/account/authenticateorcreatev2", Transport.Json(new
      {
       service = "UNSAFE",
-      payload = Transport.Json(new { migrationToken = (object)signedIn["launchId"], nickname }),
+      payload = Transport.Json(new { migrationToken = signedIn["launchId"], nickname }),
       @namespace = "00000000-0000-0000-0000-000000000001",
       loginqueuetoken = Transport.Parse(queue.Body)["token"]
      }), null);
