@@ -19,8 +19,8 @@ namespace SpectreEasy
         {
             try
             {
-                IList r = value as IList;
-                if (r == null || r.Count > 28)
+                IList entries = value as IList;
+                if (entries == null || entries.Count > 28)
                 {
                     return null;
                 }
@@ -29,14 +29,14 @@ namespace SpectreEasy
                 {
                     return null;
                 }
-                foreach (object item in r)
+                foreach (object item in entries)
                 {
-                    Dictionary<string, object> dictionary = item as Dictionary<string, object>;
-                    if (dictionary == null)
+                    Dictionary<string, object> entry = item as Dictionary<string, object>;
+                    if (entry == null)
                     {
                         return null;
                     }
-                    foreach (KeyValuePair<string, object> kv in dictionary)
+                    foreach (KeyValuePair<string, object> kv in entry)
                     {
                         if (kv.Key == "ago")
                         {
@@ -67,22 +67,22 @@ namespace SpectreEasy
             // or rejected, so they never travel further with the frame.
             frame.Remove("diagnostic");
             frame.Remove("selectionDiagnostic");
-            Dictionary<string, object> dictionary = value as Dictionary<string, object>;
-            object value2;
+            Dictionary<string, object> diagnostic = value as Dictionary<string, object>;
+            object trace;
             // Throttle: with last = 1000 and elapsed = 2500 the gap is 1500 < 2000, so nothing is
             // returned.
-            if (dictionary == null || !dictionary.TryGetValue("pawnTrace", out value2) || elapsed - last < 2000L)
+            if (diagnostic == null || !diagnostic.TryGetValue("pawnTrace", out trace) || elapsed - last < 2000L)
             {
                 return null;
             }
-            if (Encode(value2) == null)
+            if (Encode(trace) == null)
             {
                 return null;
             }
             // The timestamp only advances for a trace that passes validation, so a bad trace does
             // not start a new two-second wait.
             last = elapsed;
-            return value2;
+            return trace;
         }
 
         public static string FileName(string playerId)

@@ -530,7 +530,7 @@ namespace SpectreEasy
     using (var input = new MemoryStream(png))
     using (var original = new Bitmap(input)) {
      if (original.Width != 128 || original.Height != 128) return null;
-     bool anyAlpha = false, black = false;
+     bool anyAlpha = false, anyColor = false;
      var pixels = new Color[128 * 128];
      for (int y = 0; y < 128; ++y)
       for (int x = 0; x < 128; ++x) {
@@ -539,11 +539,11 @@ namespace SpectreEasy
        anyAlpha |= value.A != 0;
        // The threshold of 2 allows for near-black noise. The same threshold is used for the flood
        // fill below.
-       black |= value.R > 2 || value.G > 2 || value.B > 2;
+       anyColor |= value.R > 2 || value.G > 2 || value.B > 2;
       }
      // Repair applies only to an image with no alpha at all that still has some non-black content.
      // Fully black images, or images that already carry alpha, are returned unchanged.
-     if (anyAlpha || !black) return png;
+     if (anyAlpha || !anyColor) return png;
      var background = new bool[128 * 128];
      var queue = new Queue<int>();
      Action<int> mark = index => {
@@ -619,10 +619,10 @@ namespace SpectreEasy
     return reports.Handle(path, (string)reportClaim.Account["playerId"], reportClaim.Name, body);
    }
    if (path == "/trace/live") {
-    Claim detailClaim = null;
-    lock (gate) foreach (var candidate in claims.Values) if (Transport.EqualToken(candidate.Token, token)) { detailClaim = candidate; detailClaim.Seen = Transport.Now(); break; }
-    if (detailClaim == null) return Fail(401, "unknown_session");
-    return liveTrace.Handle((string)detailClaim.Account["playerId"], detailClaim.Name, body);
+    Claim traceClaim = null;
+    lock (gate) foreach (var candidate in claims.Values) if (Transport.EqualToken(candidate.Token, token)) { traceClaim = candidate; traceClaim.Seen = Transport.Now(); break; }
+    if (traceClaim == null) return Fail(401, "unknown_session");
+    return liveTrace.Handle((string)traceClaim.Account["playerId"], traceClaim.Name, body);
    }
    if (path != "/session" && path != "/session/validate" && path != "/party/rpc" && path != "/peer/state" && path != "/peer/leave" && path != "/peer/portrait" && path != "/profile/rpc" && path != "/profile/progress" && path != "/chat/rpc" && path != "/udp/ticket") return Fail(404, "not_found");
    lock (gate) {
