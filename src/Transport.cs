@@ -476,16 +476,16 @@ public static partial class Transport {
                 }
                 if (entry.ContainsKey("dropped")) try { gameDropped = System.Convert.ToInt64(entry["dropped"]); } catch { }
                 foreach (var value in batch) {
-                    if (!(value is System.Collections.Generic.Dictionary<string, object> custom) || !custom.ContainsKey("q")) continue;
+                    if (!(value is System.Collections.Generic.Dictionary<string, object> traceEvent) || !traceEvent.ContainsKey("q")) continue;
                     long number;
-                    try { number = System.Convert.ToInt64(custom["q"]); } catch { continue; }
+                    try { number = System.Convert.ToInt64(traceEvent["q"]); } catch { continue; }
                     // Only events numbered above the last acknowledged one are kept, so repeated
                     // batches are ignored. The counter advances even while disabled, so the
                     // acknowledgement keeps moving.
                     if (number <= acked) continue;
                     acked = number;
                     if (disabled) continue;
-                    var json = Transport.Json(custom);
+                    var json = Transport.Json(traceEvent);
                     if (json.Length > 1024) continue;
                     events.Add(json);
                     // When over the limit, the oldest event is dropped and counted.
@@ -624,9 +624,7 @@ public static partial class Transport {
             while (!stopped) {
                 try {
                     var frame = ReadNativeFrame(directory) as System.Collections.Generic.Dictionary<string, object>;
-                    System.Collections.Generic.Dictionary<string, object>? outbound;
-                    object? chat;
-                    outbound = frame != null && frame.TryGetValue("chat", out chat) ? chat as System.Collections.Generic.Dictionary<string, object> : null;
+                    var outbound = frame != null && frame.TryGetValue("chat", out var chat) ? chat as System.Collections.Generic.Dictionary<string, object> : null;
                     if (outbound != null) {
                         using var peer = new PeerTlsConnection(endpoint, pin);
                         var reply = peer.Post("/chat/rpc", outbound, token);
@@ -904,10 +902,8 @@ public static partial class Transport {
             worker.Start();
         }
         private static System.Collections.Generic.IEnumerable<System.Collections.Generic.Dictionary<string, object>> Avatars(System.Collections.Generic.Dictionary<string, object> frame) {
-            System.Collections.Generic.Dictionary<string, object> shared;
             object raw;
-            if (!frame.TryGetValue("sharedMatch", out raw) || !(raw is System.Collections.Generic.Dictionary<string, object>)) yield break;
-            shared = (System.Collections.Generic.Dictionary<string, object>)raw;
+            if (!frame.TryGetValue("sharedMatch", out raw) || !(raw is System.Collections.Generic.Dictionary<string, object> shared)) yield break;
             var players = (System.Collections.IList)shared["players"];
             foreach (System.Collections.Generic.Dictionary<string, object> player in players) {
                 if (!player.ContainsKey("presentation")) continue;
@@ -1041,8 +1037,8 @@ public static partial class Transport {
         foreach (System.Collections.Generic.Dictionary<string, object> peer in (System.Collections.IList)frame["peers"]) {
             if (!peer.ContainsKey("appearance")) continue;
             var id = (string)peer["peerId"] + ":" + System.Convert.ToInt32(peer["body"]);
-            string appearance, signature;
-            var alreadyDelivered = sent != null && sent.TryGetValue(id, out appearance) && appearances.TryGetValue(id, out signature) && appearance == signature;
+            string sentSignature, pending;
+            var alreadyDelivered = sent != null && sent.TryGetValue(id, out sentSignature) && appearances.TryGetValue(id, out pending) && sentSignature == pending;
             if (!saved && !alreadyDelivered) { saved = true; continue; }
             peer.Remove("appearance");
             appearances.Remove(id);
@@ -1128,13 +1124,13 @@ public static partial class Transport {
         var poses = new System.Collections.Generic.Dictionary<string, string>();
         var bodies = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
         foreach (System.Collections.Generic.Dictionary<string, object> peer in (System.Collections.IList)frame["peers"]) {
-            object appearance;
-            if (!peer.TryGetValue("pose", out appearance)) continue;
+            object pose;
+            if (!peer.TryGetValue("pose", out pose)) continue;
             var id = (string)peer["peerId"] + ":" + System.Convert.ToInt32(peer["body"]);
             poses[id] =
                 System.Convert.ToString(peer.ContainsKey("round") ? peer["round"] : (object)0) +
                 ":" +
-                Transport.Hash(System.Text.Encoding.UTF8.GetBytes(Json(appearance)));
+                Transport.Hash(System.Text.Encoding.UTF8.GetBytes(Json(pose)));
             bodies.Add(peer);
         }
         var now = Transport.Now();
@@ -1218,10 +1214,10 @@ public static partial class Transport {
         var pin = (string)config["certificateSha256"];
         var room = (string)config["room"];
         var token = (string)config["token"];
-        var appearances = new System.Collections.Generic.Dictionary<string, string>();
+        var sentAppearances = new System.Collections.Generic.Dictionary<string, string>();
         var delivered = new System.Collections.Generic.Dictionary<string, long>();
         var warm = new System.Collections.Generic.Dictionary<string, long>();
-        var poses = new System.Collections.Generic.Dictionary<string, string>();
+        var sentPoses = new System.Collections.Generic.Dictionary<string, string>();
         var poseDelivered = new System.Collections.Generic.Dictionary<string, long>();
         var sequence = 0L;
         var traceSent = -2000L;
@@ -1340,16 +1336,14 @@ public static partial class Transport {
                         // items are restored last, and only where the 8192-byte mailbox still has
                         // room.
                         portraits.Decorate(frame);
-                        var frameAppearances = BudgetNativeAppearances(frame, appearances, delivered, warm, Transport.Now());
-                        var recentAppearances = RecentNativeAppearances(appearances, delivered, Transport.Now());
-                        // The argument order differs from the parameter names: frameAppearances is
-                        // passed as the pending map and the sent-signature map as the sent map.
-                        var stashedAppearances = StashNativeAppearanceRefreshes(frame, frameAppearances, appearances, recentAppearances);
-                        KeepOneNativeAppearance(frame, frameAppearances, appearances);
-                        var framePoses = BudgetNativePoses(frame, poses, poseDelivered);
+                        var frameAppearances = BudgetNativeAppearances(frame, sentAppearances, delivered, warm, Transport.Now());
+                        var recentAppearances = RecentNativeAppearances(sentAppearances, delivered, Transport.Now());
+                        var stashedAppearances = StashNativeAppearanceRefreshes(frame, frameAppearances, sentAppearances, recentAppearances);
+                        KeepOneNativeAppearance(frame, frameAppearances, sentAppearances);
+                        var framePoses = BudgetNativePoses(frame, sentPoses, poseDelivered);
                         chat.Decorate(frame);
                         liveTrace.Decorate(frame);
-                        FitNativeFrame(frame, frameAppearances, framePoses, appearances);
+                        FitNativeFrame(frame, frameAppearances, framePoses, sentAppearances);
                         RestoreNativeAppearanceRefreshes(frame, frameAppearances, stashedAppearances);
                         // The frame must fit the 8192-byte mailbox after every trim step; a frame
                         // that still does not fit drops the connection.
@@ -1359,10 +1353,10 @@ public static partial class Transport {
                         // written. A failed write leaves poses and appearances to be sent again.
                         if (motion.Publish(frame)) {
                             foreach (var entry in framePoses) {
-                                poses[entry.Key] = entry.Value;
+                                sentPoses[entry.Key] = entry.Value;
                                 poseDelivered[entry.Key] = Now();
                             }
-                            AcknowledgeNativeAppearances(frameAppearances, appearances, delivered, warm, Transport.Now());
+                            AcknowledgeNativeAppearances(frameAppearances, sentAppearances, delivered, warm, Transport.Now());
                         }
                         // Logs "connected" only on the first frame or the first success after
                         // failures, so the event log does not fill with one entry per tick.
