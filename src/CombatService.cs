@@ -565,24 +565,24 @@ namespace SpectreEasy {
       }
     }
     private void UpdateAbilities(Match m,Player p,Dictionary<string,object> roster,Dictionary<string,object> report,long now,long senderNow,bool allReady){
-      Dictionary<string,object> report_abilities=ObjectMap(report.ContainsKey("abilities")?report["abilities"]:null);
-      if(report_abilities==null)return;
-      if(p.Round==m.Round&&Equals(report_abilities.ContainsKey("entityProtocol")?report_abilities["entityProtocol"]:null,1)){
-        string session=Text(report_abilities,"entitySession");
+      Dictionary<string,object> abilities=ObjectMap(report.ContainsKey("abilities")?report["abilities"]:null);
+      if(abilities==null)return;
+      if(p.Round==m.Round&&Equals(abilities.ContainsKey("entityProtocol")?abilities["entityProtocol"]:null,1)){
+        string session=Text(abilities,"entitySession");
         // An entity session id must be 8–64 characters from [A-Za-z0-9-]. A new session drops all
         // confirmed and pending entity state, so everything is resent.
         if(session==null||session.Length<8||session.Length>64||!System.Text.RegularExpressions.Regex.IsMatch(session,"^[a-zA-Z0-9-]+$"))return;
         if(p.AbilityEntitySession!=session){p.AbilityEntitySession=session;p.AbilityEntitySequence=p.AbilityEntityAck=0;p.AbilityEntityConfirmed.Clear();p.AbilityEntityPending.Clear();}
-        p.AbilityEntityProtocol=true;long entityAck=Convert.ToInt64(report_abilities.ContainsKey("entityAck")?report_abilities["entityAck"]:0);
+        p.AbilityEntityProtocol=true;long entityAck=Convert.ToInt64(abilities.ContainsKey("entityAck")?abilities["entityAck"]:0);
         if(entityAck>=p.AbilityEntityAck&&entityAck<=p.AbilityEntitySequence){
           p.AbilityEntityAck=entityAck;
           foreach(AbilityEntityUpdate update in p.AbilityEntityPending)if(update.Sequence<=entityAck){if(update.Value==null)p.AbilityEntityConfirmed.Remove(update.Id);else p.AbilityEntityConfirmed[update.Id]=update.Json;}
           p.AbilityEntityPending.RemoveAll(update=>update.Sequence<=entityAck);
         }
       }
-      UpdateZoneContacts(m,p,report_abilities,now);
+      UpdateZoneContacts(m,p,abilities,now);
       if(m.Phase==3&&p.Phase==3&&p.Round==m.Round){
-        Dictionary<string,object> inventory=ObjectMap(report_abilities.ContainsKey("inventory")?report_abilities["inventory"]:null);
+        Dictionary<string,object> inventory=ObjectMap(abilities.ContainsKey("inventory")?abilities["inventory"]:null);
         if(inventory!=null&&inventory.Count<=27) foreach(KeyValuePair<string,object> entry in inventory){
           object definition;if(!abilityCatalog.TryGetValue(entry.Key,out definition))continue;
           Dictionary<string,object> def=ObjectMap(definition);
@@ -593,7 +593,7 @@ namespace SpectreEasy {
           p.AbilityStock[entry.Key]=Math.Max(0,Math.Min(Integer(entry.Value,0,100),AbilityLimit(def)-used));
         }
       }
-      System.Collections.IList commands=report_abilities.ContainsKey("commands")?report_abilities["commands"] as System.Collections.IList:null;
+      System.Collections.IList commands=abilities.ContainsKey("commands")?abilities["commands"] as System.Collections.IList:null;
       if(commands==null||commands.Count>4)return;
       foreach(object value in commands){
         Dictionary<string,object> cmd=ObjectMap(value);if(cmd==null)continue;
