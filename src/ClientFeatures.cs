@@ -32,15 +32,15 @@ public sealed class ClientFeatures {
     var result = new Dictionary<string, object>();
     foreach (var name in Names) result[name] = false;
     Dictionary<string, object> local;
-    DateTime now;
+    DateTime changed;
     lock (gate) {
       try {
         // A missing file maps to MinValue, which forces data to null once and then stays cached
         // until the file reappears.
-        now = File.Exists(file) ? File.GetLastWriteTimeUtc(file) : DateTime.MinValue;
-        if (now != stamp) {
-          stamp = now; data = null;
-          if (now != DateTime.MinValue) data = Transport.Parse(File.ReadAllText(file));
+        changed = File.Exists(file) ? File.GetLastWriteTimeUtc(file) : DateTime.MinValue;
+        if (changed != stamp) {
+          stamp = changed; data = null;
+          if (changed != DateTime.MinValue) data = Transport.Parse(File.ReadAllText(file));
         }
       } catch {
         // A parse or read failure clears data while keeping the new stamp, so a broken file is not
