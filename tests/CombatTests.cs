@@ -324,7 +324,7 @@ namespace SpectreEasy.Tests {
       Assert.Equal(new object[] { 2, 6, 1 }, new[] { profile()["checkpoints"], Map(profile()["lastResult"])["phase"], profile()["completedMatches"] });
       Assert.Equal(second, b.State(new { })["completedMatchId"]);
       Assert.Null(Combat(gateway).Snapshot(second));
-      Assert.DoesNotContain(((IDictionary)typeof(Gateway).GetField("groups", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(gateway)).Keys.Cast<string>(), key => key.EndsWith("/" + second));
+      Assert.DoesNotContain(((IDictionary)Field(gateway, "groups")).Keys.Cast<string>(), key => key.EndsWith("/" + second));
     }
 
     [Fact]

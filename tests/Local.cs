@@ -113,8 +113,11 @@ namespace SpectreEasy.Tests {
       }
     }
 
+    /// <summary>One of the gateway's private fields, read as the test needs it.</summary>
+    public static object Field(Gateway gateway, string name) { return typeof(Gateway).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(gateway); }
+
     /// <summary>The gateway's own CombatService, to drive its matches with times a test chooses.</summary>
-    public static CombatService Combat(Gateway gateway) { return (CombatService)typeof(Gateway).GetField("combat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(gateway); }
+    public static CombatService Combat(Gateway gateway) { return (CombatService)Field(gateway, "combat"); }
 
     public static IList List(object value) { return (IList)value; }
     public static Dictionary<string, object> Map(object value) { return (Dictionary<string, object>)value; }
